@@ -5,6 +5,7 @@ using Extensibility;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio.CommandBars;
+using Process = System.Diagnostics.Process;
 
 namespace JsCssCompiler
 {
@@ -21,6 +22,34 @@ namespace JsCssCompiler
 		/// </summary>
 		public Connect()
 		{
+		}
+
+		/// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+		/// <param term='application'>Root object of the host application.</param>
+		/// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+		/// <param term='addInInst'>Object representing this Add-in.</param>
+		/// <param term='custom'>Array of parameters that are host application specific.</param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref System.Array custom)
+		{
+			_applicationObject = (DTE2)application;
+			_addInInstance = (AddIn)addInInst;
+			menuItemHandler = AddCompileButton("Item");
+			menuItemHandler2 = AddCompileButton("Web Item");
+			menuItemHandler3 = AddCompileButton("Cross Project Multi Item");
+		}
+
+		/// <summary>
+		/// Adds a temporary Compile button to a Solution Explorer context menu and hooks its click.
+		/// </summary>
+		private CommandBarEvents AddCompileButton(string commandBarName)
+		{
+			CommandBar commandBar = ((CommandBars)_applicationObject.CommandBars)[commandBarName];
+			CommandBarControl button = commandBar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
+			button.Caption = "Compile";
+			CommandBarEvents events = (CommandBarEvents)_applicationObject.Events.get_CommandBarEvents(button);
+			events.Click += new _dispCommandBarControlEvents_ClickEventHandler(MenuItem_Click);
+			return events;
 		}
 
 		/// <summary>
