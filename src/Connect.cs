@@ -61,11 +61,10 @@ namespace JsCssCompiler
 			// is absent the click does nothing.
 			RegistryKey cpyKey = Registry.ClassesRoot.OpenSubKey(@"*\Shell\CPYCompiler\command");
 			
-			if (cpyKey != null)
+			if (cpyKey != null && cpyKey.GetValue("") != null)
 			{
 				// Reads the key's default value, the command line registered for the Explorer
-				// context menu; a missing default value makes GetValue return null and this line
-				// throw.
+				// context menu; a key without one registers no compiler and is passed over above.
 				string cpyValue = cpyKey.GetValue("").ToString();
 
 				// get the first main argument in the command
