@@ -47,7 +47,7 @@ namespace JsCssCompiler
 			CommandBar commandBar = ((CommandBars)_applicationObject.CommandBars)[commandBarName];
 			CommandBarControl button = commandBar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
 			button.Caption = "Compile";
-			CommandBarEvents events = (CommandBarEvents)_applicationObject.Events.get_CommandBarEvents(button);
+			CommandBarEvents events = _applicationObject.Events.get_CommandBarEvents(button);
 			events.Click += new _dispCommandBarControlEvents_ClickEventHandler(MenuItem_Click);
 			return events;
 		}

@@ -71,7 +71,7 @@ namespace DevEnv
 					return bar[0];
 				}))));
 			if (member == "get_Events")
-				return Stub.Of<Events>((events, button) => Stub.Of<CommandBarEvents>((click, handler) => Clicks[((CommandBarControl)button[0]).Tag] = (Handler)handler[0]));
+				return Stub.Of<Events>((events, button) => Stub.Of<CommandBarEvents>((click, handler) => click == "add_Click" ? Clicks[((CommandBarControl)button[0]).Tag] = (Handler)handler[0] : null));
 			return Stub.Of<SelectedItems>((item, n) => Stub.Of<SelectedItem>((projectItem, none) => Stub.Of<ProjectItem>((fileNames, one) => Path.GetFullPath(Files[(int)n[0] - 1]))));
 		}
 
