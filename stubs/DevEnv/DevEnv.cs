@@ -60,7 +60,7 @@ namespace DevEnv
 			connect.OnConnection(Stub.Of<DTE2>(Dte), ext_ConnectMode.ext_cm_Startup, Stub.Of<AddIn>((member, args) => null), ref custom);
 		}
 
-		/// <summary>Answers CommandBars[bar].Controls.Add, Events.get_CommandBarEvents(button).Click and SelectedItems.Item(n).ProjectItem.get_FileNames(1).</summary>
+		/// <summary>Answers CommandBars[bar].Controls.Add, the button's Caption and Tag (its bar), Events.get_CommandBarEvents(button).Click and SelectedItems.Item(n).ProjectItem.get_FileNames(1).</summary>
 		private object Dte(string member, object[] args)
 		{
 			if (member == "get_CommandBars")
