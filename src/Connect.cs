@@ -96,6 +96,8 @@ namespace JsCssCompiler
 				// add-in does not wait for it.
 				process.Close();
 			}
+			if (cpyKey != null)
+				cpyKey.Close();
 		}
 
 		/// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
