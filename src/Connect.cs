@@ -13,9 +13,9 @@ namespace JsCssCompiler
 	{
 		private DTE2 _applicationObject;
 		private AddIn _addInInstance;
-		private CommandBarEvents menuItemHandler;
-		private CommandBarEvents menuItemHandler2;
-		private CommandBarEvents menuItemHandler3;
+		private CommandBarEvents itemMenuHandler;
+		private CommandBarEvents webItemMenuHandler;
+		private CommandBarEvents crossProjectMenuHandler;
 
 		/// <summary>
 		///		Implements the constructor for the Add-in object
@@ -34,9 +34,9 @@ namespace JsCssCompiler
 		{
 			_applicationObject = (DTE2)application;
 			_addInInstance = (AddIn)addInInst;
-			menuItemHandler = AddCompileButton("Item");
-			menuItemHandler2 = AddCompileButton("Web Item");
-			menuItemHandler3 = AddCompileButton("Cross Project Multi Item");
+			itemMenuHandler = AddCompileButton("Item");
+			webItemMenuHandler = AddCompileButton("Web Item");
+			crossProjectMenuHandler = AddCompileButton("Cross Project Multi Item");
 		}
 
 		/// <summary>
